@@ -4,9 +4,7 @@ using System.Xml;
 
 using Lanralin.Core.DataAccess;
 using Lanralin.Core.Server;
-using Lanralin.Core.Logging;
 using Lanralin.Core.FastCalc;
-using Lanralin.Core.Utility;
 
 using Lanralin.Core;
 
@@ -201,6 +199,14 @@ namespace Lanralin.Core
         /// <param name="msg">the message</param>
         public void OnNotification(string msg)
         {
+        }
+
+        /// <summary>
+        /// the daily refresh: trade places are worked out afresh
+        /// </summary>
+        public void OnDaily()
+        {
+            m_Calculators.OnDaily();
         }
 
         /// <summary>

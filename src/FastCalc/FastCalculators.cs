@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Lanralin.Core.Interfaces;
 using Lanralin.Framework;
 using Lanralin.Framework.Driver;
 
