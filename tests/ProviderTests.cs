@@ -65,6 +65,25 @@ namespace FastCalc.Tests
         }
 
         [Fact]
+        public void Job3_ACatalogSymbolWithCapitalsIsFoundAndComputed()
+        {
+            string path = Path.Combine(AppContext.BaseDirectory, "FastFields.ace");
+            string catalog = File.ReadAllText(path);
+            File.WriteAllText(path, catalog.Replace("Symbol=\"percentchange\"", "Symbol=\"PercentChange\""));
+            try
+            {
+                var provider = Host.Start(Host.Item("1", "<base>100</base><last>102</last>"));
+
+                Assert.Equal("PercentChange", ((FieldInfo)provider.GetFieldInfo("u", new Field("PercentChange"))).Symbol);
+                Assert.Equal(0.02, (double)provider.Get("1", "PercentChange"), 9);
+            }
+            finally
+            {
+                File.WriteAllText(path, catalog);
+            }
+        }
+
+        [Fact]
         public void Job4_GetDataComputesAFieldScaledByItsMultiplier()
         {
             var provider = Host.Start(Host.Item("1", "<base>100</base><close>110</close>"));

@@ -48,9 +48,8 @@ namespace Lanralin.Core.FastCalc
 						var key = a.FieldCode;
 						var calculator = System.Delegate.CreateDelegate(typeof(FieldValueCalculator), this, method) as FieldValueCalculator;
 
-						// The key is lower-cased, so Calculate must receive a lower-cased code to
-						// find it. Where two methods share a code, the one enumerated last wins
-						// silently.
+						// The key is lower-cased, and Calculate lower-cases the code it looks up.
+						// Where two methods share a code, the one enumerated last wins silently.
 						this[key.FastToLower()] = calculator;
 					}
 				}
@@ -154,7 +153,7 @@ namespace Lanralin.Core.FastCalc
 			object v = null;
 			FieldValueCalculator calculator = null;
 
-			if (!this.TryGetValue(fieldCode, out calculator))
+			if (!this.TryGetValue(fieldCode.FastToLower(), out calculator))
 			{
 				Lanralin.Logger.WriteError("No calculator defined for the field code {0}", fieldCode);
 				return CoreResult.NotFound;
@@ -967,11 +966,14 @@ private object f_BID5_PCG(string userId, Item item)
 
 		void InitRepresentativeItems()
 		{
-			if (m_RepresentativeDollarItem == null)
+			lock (this)
 			{
-				m_RepresentativeDollarItem = m_Server.GetItemInfo(@"9999806");
-				m_RepresentativeEuroItem = m_Server.GetItemInfo(@"9999889");
-				m_IsraelBankInterestItem = m_Server.GetItemInfo(@"9999764");
+				if (m_RepresentativeDollarItem == null)
+				{
+					m_RepresentativeDollarItem = m_Server.GetItemInfo(@"9999806");
+					m_RepresentativeEuroItem = m_Server.GetItemInfo(@"9999889");
+					m_IsraelBankInterestItem = m_Server.GetItemInfo(@"9999764");
+				}
 			}
 		}
 

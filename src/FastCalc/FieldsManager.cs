@@ -24,7 +24,7 @@ namespace Lanralin.Core.FastCalc
         internal FieldInfo GetFieldInfo( string symbol )
         {
             FieldInfo fieldInfo;    
-            // The symbol is lower-cased before lookup. Only keys stored in lower case can match.
+            // The symbol is lower-cased before lookup, as the keys are stored.
             if (m_FieldsDictionary.TryGetValue(symbol.FastToLower(), out fieldInfo))
                 return fieldInfo;
             return null;
@@ -90,15 +90,18 @@ namespace Lanralin.Core.FastCalc
             bool isNumeric = dataType != typeof(string) && dataType != typeof(DateTime);
             
             bool rtl = false;
-            // Only an absent RTL attribute sets direction: text and date fields become
-            // right-to-left. Any given value leaves it false.
+            // An absent RTL attribute sets direction by type: text and date fields become
+            // right-to-left. A value that is not "true" or "false" leaves it false.
             if (string.IsNullOrEmpty(sRTL))
                 rtl = !isNumeric;
+            else
+                bool.TryParse(sRTL, out rtl);
             FieldAlignment align = FieldAlignment.Centered;
             double multiplier = 1; 
             var sMultiplier = el.GetAttribute("Multiplier");
-            if (!String.IsNullOrEmpty(sMultiplier))
-                double.TryParse( sMultiplier, out multiplier ); 
+            // A value that is not a number keeps the multiplier at 1.
+            if (!String.IsNullOrEmpty(sMultiplier) && !double.TryParse( sMultiplier, out multiplier ))
+                multiplier = 1;
 
             var result = new FastField(symbol, caption) { NameSpace = string.Empty, Header = header ,Source = string.Empty
                 , DataType = dataType , Formatter = formatter , Multiplier = multiplier
@@ -129,13 +132,13 @@ namespace Lanralin.Core.FastCalc
                 if (elm != null)
                 {
                     var fieldInfo = CreateFieldInfo(elm);
-                    // Duplicate symbols keep the first definition. Matching is case-sensitive
-                    // here.
+                    // Duplicate symbols keep the first definition. Keys are stored lower-cased,
+                    // as GetFieldInfo looks them up, so matching ignores case.
                     if (fieldInfo != null)
-                        if (fields.ContainsKey(fieldInfo.Symbol))
+                        if (fields.ContainsKey(fieldInfo.Symbol.FastToLower()))
                             Logger.WriteError("FastCalc: Field {0} already defined in {1}", fieldInfo.Symbol, m_FileName);
                         else
-                            fields.Add(fieldInfo.Symbol, fieldInfo); 
+                            fields.Add(fieldInfo.Symbol.FastToLower(), fieldInfo); 
 
                 }
             }
