@@ -6,7 +6,7 @@ using Xunit;
 namespace FastCalc.Tests
 {
     /// <summary>
-    /// Jobs 6 to 15: the calculated fields, by family, and the rules that they rest on.
+    /// The calculated fields, by family, and the rules that they rest on.
     /// </summary>
     public class CalculatorTests
     {
@@ -29,7 +29,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job6_PriceChangesAgainstTheBase()
+        public void PriceChangesAgainstTheBase()
         {
             var provider = Host.Start(Host.Item("1", "<base>100</base><last>102</last><bid>101</bid><ask>103</ask>"));
 
@@ -49,7 +49,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job7_AverageRate()
+        public void AverageRate()
         {
             var provider = Host.Start(Host.Item("1", "<TradesCount>3</TradesCount><value>5000</value><volume>200</volume><base>2000</base>"));
 
@@ -77,7 +77,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job8_OrderBookValueInNis()
+        public void OrderBookValueInNis()
         {
             var provider = Host.Start(Host.Item("1", "<ask>250</ask><askq>400</askq>")
                 + Host.Item("2", "<bid2>10</bid2><bidq2>30</bidq2><sec_type_code>46</sec_type_code>"));
@@ -87,7 +87,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job9_PeriodYields()
+        public void PeriodYields()
         {
             var provider = Host.Start(Host.Item("1", "<last>110</last><rate_week>100</rate_week><rate_year>121</rate_year>"
                 + "<rate_1year_ago>110</rate_1year_ago><rate_5year_ago>75.1314800901578</rate_5year_ago>"
@@ -120,7 +120,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job10_DistanceFromPeriodLowsAndHighs()
+        public void DistanceFromPeriodLowsAndHighs()
         {
             var provider = Host.Start(Host.Item("1", "<last>95</last><high_week>100</high_week><low_ytd>50</low_ytd>"));
 
@@ -129,7 +129,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job11_RiskRatiosAgainstTheIndexItem()
+        public void RiskRatiosAgainstTheIndexItem()
         {
             var provider = Host.Start(Index + Host.Item("1", "<fund_nav_rate>110</fund_nav_rate><nav_rate_week>100</nav_rate_week>"
                 + "<std_week>0.05</std_week><last>110</last><rate_week>100</rate_week><beta_week>0.5</beta_week>"));
@@ -152,7 +152,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job12_Classification()
+        public void Classification()
         {
             var provider = Host.Start(Host.Item("1234", "<sec_type_code>43</sec_type_code><official_symbol>ABC</official_symbol>"
                 + "<trend_rate_vs_book>xB</trend_rate_vs_book><sector>a,b</sector><internal_isin>IL0011</internal_isin>"));
@@ -167,7 +167,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job12_PublicChecks()
+        public void PublicChecks()
         {
             Stubs.StubCoreServer server;
             Host.Start(Host.Item("1", "", "Name='ABC C 100'") + Host.Item("2", "", "Name='TAF DEC'"), out server);
@@ -222,7 +222,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job13_LookupsAcrossItems()
+        public void LookupsAcrossItems()
         {
             var provider = Host.Start(Host.Item("1", "<internal_arbitrage_sec_code>2</internal_arbitrage_sec_code>"
                 + "<etf_underlyin_code>2</etf_underlyin_code><name>Fund A</name>")
@@ -278,7 +278,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job14_FundAndCompanyFigures()
+        public void FundAndCompanyFigures()
         {
             var provider = Host.Start(Host.Item("1", "<fund_trust_fee>0.5</fund_trust_fee><fund_management_fee>1.25</fund_management_fee>"
                 + "<current_assets>200</current_assets><currentliabilities>100</currentliabilities><inventory>50</inventory>"
@@ -322,7 +322,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job15_Dates()
+        public void Dates()
         {
             var provider = Host.Start(Host.Item("1", "<internal_expiration_date_warrant>20271215</internal_expiration_date_warrant>"
                 + "<internal_convert_next_date>15/06/2027</internal_convert_next_date>"));

@@ -9,12 +9,12 @@ using Xunit;
 namespace FastCalc.Tests
 {
     /// <summary>
-    /// Jobs 1 to 5: the provider as the server sees it.
+    /// The provider as the server sees it.
     /// </summary>
     public class ProviderTests
     {
         [Fact]
-        public void Job1_InitializeLoadsTheCatalogAndTheHostReachesTheProviderByItsName()
+        public void InitializeLoadsTheCatalogAndTheHostReachesTheProviderByItsName()
         {
             StubCoreServer server;
             var provider = Host.Start(Host.Item("1", "<TradesCount>1</TradesCount><open_vol>5</open_vol><open>120</open><base>100</base>"), out server);
@@ -25,7 +25,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job1_InitializeFailsWhenTheCatalogCannotBeLoaded()
+        public void InitializeFailsWhenTheCatalogCannotBeLoaded()
         {
             string path = Path.Combine(AppContext.BaseDirectory, "FastFields.ace");
             File.Move(path, path + ".away");
@@ -40,7 +40,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job2_CatalogHoldsOneEntryForEachCalculatorCode()
+        public void CatalogHoldsOneEntryForEachCalculatorCode()
         {
             var provider = Host.Start("");
 
@@ -49,7 +49,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job3_GetFieldInfoDescribesAFieldAndAnswersNotFoundForAnUnknownOne()
+        public void GetFieldInfoDescribesAFieldAndAnswersNotFoundForAnUnknownOne()
         {
             var provider = Host.Start("");
 
@@ -65,7 +65,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job3_ACatalogSymbolWithCapitalsIsFoundAndComputed()
+        public void ACatalogSymbolWithCapitalsIsFoundAndComputed()
         {
             string path = Path.Combine(AppContext.BaseDirectory, "FastFields.ace");
             string catalog = File.ReadAllText(path);
@@ -84,7 +84,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job4_GetDataComputesAFieldScaledByItsMultiplier()
+        public void GetDataComputesAFieldScaledByItsMultiplier()
         {
             var provider = Host.Start(Host.Item("1", "<base>100</base><close>110</close>"));
 
@@ -93,7 +93,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job4_GetDataErrorResults()
+        public void GetDataErrorResults()
         {
             var provider = Host.Start(Host.Item("1", "<sec_type_code>1e12</sec_type_code>"));
 
@@ -106,7 +106,7 @@ namespace FastCalc.Tests
         }
 
         [Fact]
-        public void Job5_TradePlaceIsKeptUntilOnDaily()
+        public void TradePlaceIsKeptUntilOnDaily()
         {
             var provider = Host.Start(Host.Item("1", "<sec_type_code>43</sec_type_code><official_symbol>ABC</official_symbol>"));
             Assert.Equal("תל אביב", provider.Get("1", "trade_place"));
