@@ -149,8 +149,7 @@ namespace Lanralin.Core
         /// <returns>information about the fast calc fields</returns>
         public FieldInfoList GetAllFields(string userId)
         {
-            FieldInfoList fList = m_FieldsManager.GetFields();
-            return fList;
+            return m_FieldsManager.GetFields();
         }
 
         /// <summary>

@@ -1017,12 +1017,10 @@ private object f_BID5_PCG(string userId, Item item)
 			// missing, reads internal_exercise_price_nominal.
 			if (secType == 46)
 			{
-				var val = GetDoubleValue(userId, item.Symbol, "internal_exercise_price");
-				return val;
+				return GetDoubleValue(userId, item.Symbol, "internal_exercise_price");
 			}
 
-			var ret = GetDoubleValue(userId, item.Symbol, "internal_exercise_price_nominal");
-			return ret;
+			return GetDoubleValue(userId, item.Symbol, "internal_exercise_price_nominal");
 		}
 
 		/// <summary>
@@ -1142,9 +1140,7 @@ private object f_BID5_PCG(string userId, Item item)
 			if (outBase == 0 || double.IsNaN(outBase) || double.IsNaN(val))
 				return null;
 
-			var res = val - outBase;
-
-			return res;
+			return val - outBase;
 		}
 
 		/// <summary>
@@ -1161,9 +1157,7 @@ private object f_BID5_PCG(string userId, Item item)
 			if (outBase == 0 || double.IsNaN(outBase) || double.IsNaN(val))
 				return null;
 
-			var res = val / outBase - 1;
-
-			return res;
+			return val / outBase - 1;
 		}
 
 
@@ -1630,9 +1624,7 @@ private object f_BID5_PCG(string userId, Item item)
 
 			// Geometric annual average over five years. Example: ratio 1.61051 gives 1.61051^(1/5)
 			// - 1 = 0.10. A negative ratio makes Math.Pow return NaN.
-			var tmp = rateY/rate5Y;
-			var temp = Math.Pow(tmp, 1/5d) - 1;
-			return temp;
+			return Math.Pow(rateY/rate5Y, 1/5d) - 1;
 		}
 
 
@@ -2082,9 +2074,7 @@ private object f_BID5_PCG(string userId, Item item)
 			if (last == 0)
 				return null;
 
-			var res = (last - outBase) / outBase;
-
-			return res;
+			return (last - outBase) / outBase;
 		}
 
 		/// <summary>
@@ -2102,9 +2092,7 @@ private object f_BID5_PCG(string userId, Item item)
 			if (last == 0 || double.IsNaN(last))
 				return null;
 
-			var res = last - outBase;
-
-			return res;
+			return last - outBase;
 		}
 
 		/// <summary>
@@ -2329,10 +2317,7 @@ private object f_BID5_PCG(string userId, Item item)
 			if (src_m_code_str == null)
 				return null;
 
-			var ltr_item_symbol = new Item(src_m_code_str);
-
-			const string bggField = @"yield_bruto";
-			double bruto = GetDoubleValue(userId, ltr_item_symbol.Symbol, bggField);
+			double bruto = GetDoubleValue(userId, src_m_code_str, "yield_bruto");
 
 			if (Double.IsNaN(bruto))
 				return null;
@@ -2362,10 +2347,7 @@ private object f_BID5_PCG(string userId, Item item)
 			if (src_m_code_str == null)
 				return null;
 
-			var ltr_item_symbol = new Item(src_m_code_str);
-
-			const string bggField = @"duration_bruto";
-			var bruto = GetDoubleValue(userId, ltr_item_symbol.Symbol, bggField);
+			var bruto = GetDoubleValue(userId, src_m_code_str, "duration_bruto");
 
 			if (Double.IsNaN(bruto))
 				return null;
