@@ -1077,11 +1077,11 @@ private object f_BID5_PCG(string userId, Item item)
 					return;
 				}
 				String mask = "^" + "m2kweigh.csv";
-				FieldInfoList allFileds = m_Server.GetCoreFields();
+				FieldInfoList allFields = m_Server.GetCoreFields();
 
 				FieldInfoList usefulFields = new FieldInfoList();
 				HashSet<string> usedNames = new HashSet<string>();
-				foreach (FieldInfo field in allFileds)
+				foreach (FieldInfo field in allFields)
 				{
 					try
 					{
@@ -1872,9 +1872,9 @@ private object f_BID5_PCG(string userId, Item item)
 		/// over the same period, divided by the item's standard deviation field. Example: nav 110,
 		/// prevNav 100, mkmEnd 103, mkmStart 100, std 0.05 gives (0.10 - 0.03) / 0.05 = 1.4.
 		/// </summary>
-		private double GetSharpIndex(string userId, Item item, string startRateField, string endRateField, string stdPrevFiels,string startMkmField,string endMkmField)
+		private double GetSharpIndex(string userId, Item item, string startRateField, string endRateField, string stdPrevField,string startMkmField,string endMkmField)
 		{
-			var stdPrev = GetDoubleValue(userId, item.Symbol, stdPrevFiels) ;
+			var stdPrev = GetDoubleValue(userId, item.Symbol, stdPrevField) ;
 			var nav = GetDoubleValue(userId, item.Symbol, endRateField);
 			var prevNav = GetDoubleValue(userId, item.Symbol, startRateField);
 
@@ -1920,14 +1920,14 @@ private object f_BID5_PCG(string userId, Item item)
 		/// names as the item, so both legs cover one period. Example: 0.10 - 0.03 with beta 0.5
 		/// gives 0.14.
 		/// </summary>
-		private double GetTrainerIndex(string userId, Item item, string beginningPeriodRateFiels, string endPeriodRateField, string betaPrevField)
+		private double GetTrainerIndex(string userId, Item item, string beginningPeriodRateField, string endPeriodRateField, string betaPrevField)
 		{
 			var betaPrev = GetDoubleValue(userId, item.Symbol, betaPrevField);
 			var nav = GetDoubleValue(userId, item.Symbol, endPeriodRateField);
-			var prevNav = GetDoubleValue(userId, item.Symbol, beginningPeriodRateFiels);
+			var prevNav = GetDoubleValue(userId, item.Symbol, beginningPeriodRateField);
 
 			var mkmEnd = GetDoubleValue(userId, mkmIndexItem.Symbol, endPeriodRateField);
-			var mkmStart = GetDoubleValue(userId, mkmIndexItem.Symbol, beginningPeriodRateFiels);
+			var mkmStart = GetDoubleValue(userId, mkmIndexItem.Symbol, beginningPeriodRateField);
 
 
 			// A beta below 0.000001, including a negative beta, returns 0. A NaN beta passes this
