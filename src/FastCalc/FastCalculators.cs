@@ -1567,49 +1567,49 @@ private object f_BID5_PCG(string userId, Item item)
 		{
 			// Each "n years ago" yield is the ratio of consecutive year-end rates: the rate at n-1
 			// years back over the rate at n years back.
-			var rate2YAgo = GetDoubleValue(userId, item.Symbol, "rate_1year_ago") ;
-			var rate2YAgo2 = GetDoubleValue(userId, item.Symbol, "rate_2year_ago") ;
+			var rate1YAgo = GetDoubleValue(userId, item.Symbol, "rate_1year_ago") ;
+			var rate2YAgo = GetDoubleValue(userId, item.Symbol, "rate_2year_ago") ;
 
-			if (rate2YAgo2 == 0 || double.IsNaN(rate2YAgo2) || double.IsNaN(rate2YAgo))
+			if (rate2YAgo == 0 || double.IsNaN(rate2YAgo) || double.IsNaN(rate1YAgo))
 				return null;
 
-			return rate2YAgo / rate2YAgo2 - 1;
+			return rate1YAgo / rate2YAgo - 1;
 		}
 
 		[ServerCalculator("yield_3year_ago")]
 		private object f_YIELD_3YEAR_AGO(string userId, Item item)
 		{
-			var rate3YAgo = GetDoubleValue(userId, item.Symbol, "rate_2year_ago") ;
-			var rate3YAgo2 = GetDoubleValue(userId, item.Symbol, "rate_3year_ago") ;
+			var rate2YAgo = GetDoubleValue(userId, item.Symbol, "rate_2year_ago") ;
+			var rate3YAgo = GetDoubleValue(userId, item.Symbol, "rate_3year_ago") ;
 
-			if (rate3YAgo2 == 0 || double.IsNaN(rate3YAgo2) || double.IsNaN(rate3YAgo))
+			if (rate3YAgo == 0 || double.IsNaN(rate3YAgo) || double.IsNaN(rate2YAgo))
 				return null;
 
-			return rate3YAgo / rate3YAgo2 - 1;
+			return rate2YAgo / rate3YAgo - 1;
 		}
 
 		[ServerCalculator("yield_4year_ago")]
 		private object f_YIELD_4YEAR_AGO(string userId, Item item)
 		{
-			var rate4YAgo = GetDoubleValue(userId, item.Symbol, "rate_3year_ago") ;
-			var rate4YAgo2 = GetDoubleValue(userId, item.Symbol, "rate_4year_ago") ;
+			var rate3YAgo = GetDoubleValue(userId, item.Symbol, "rate_3year_ago") ;
+			var rate4YAgo = GetDoubleValue(userId, item.Symbol, "rate_4year_ago") ;
 
-			if (rate4YAgo2 == 0 || double.IsNaN(rate4YAgo2) || double.IsNaN(rate4YAgo))
+			if (rate4YAgo == 0 || double.IsNaN(rate4YAgo) || double.IsNaN(rate3YAgo))
 				return null;
 
-			return rate4YAgo / rate4YAgo2 - 1;
+			return rate3YAgo / rate4YAgo - 1;
 		}
 
 		[ServerCalculator("yield_5year_ago")]
 		private object f_YIELD_5YEAR_AGO(string userId, Item item)
 		{
-			var rate5YAgo = GetDoubleValue(userId, item.Symbol, "rate_4year_ago") ;
-			var rate5YAgo2 = GetDoubleValue(userId, item.Symbol, "rate_5year_ago") ;
+			var rate4YAgo = GetDoubleValue(userId, item.Symbol, "rate_4year_ago") ;
+			var rate5YAgo = GetDoubleValue(userId, item.Symbol, "rate_5year_ago") ;
 
-			if (rate5YAgo2 == 0 || double.IsNaN(rate5YAgo2) || double.IsNaN(rate5YAgo))
+			if (rate5YAgo == 0 || double.IsNaN(rate5YAgo) || double.IsNaN(rate4YAgo))
 				return null;
 
-			return rate5YAgo / rate5YAgo2 - 1;
+			return rate4YAgo / rate5YAgo - 1;
 		}
 
 
