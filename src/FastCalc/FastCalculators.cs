@@ -2301,23 +2301,23 @@ private object f_BID5_PCG(string userId, Item item)
 				return GetDoubleValue(userId, item.Symbol, "tase_yield_last");
 			}
 
-			var src_m_code = GetEtfUnderlyingCode(userId, item);
+			var underlyingCode = GetEtfUnderlyingCode(userId, item);
 
-			if (src_m_code == null)
+			if (underlyingCode == null)
 				return null;
 
 			// A Nic code is passed back as is, and any other CoreError becomes null.
-			if (CoreResult.IsNic(src_m_code))
-				return src_m_code;
+			if (CoreResult.IsNic(underlyingCode))
+				return underlyingCode;
 
-			if (CoreResult.IsCoreError(src_m_code))
+			if (CoreResult.IsCoreError(underlyingCode))
 				return null;
 
-			var src_m_code_str = src_m_code as string;
-			if (src_m_code_str == null)
+			var underlyingSymbol = underlyingCode as string;
+			if (underlyingSymbol == null)
 				return null;
 
-			double bruto = GetDoubleValue(userId, src_m_code_str, "yield_bruto");
+			double bruto = GetDoubleValue(userId, underlyingSymbol, "yield_bruto");
 
 			if (Double.IsNaN(bruto))
 				return null;
@@ -2332,22 +2332,22 @@ private object f_BID5_PCG(string userId, Item item)
 				return GetDoubleValue(userId, item.Symbol, "quantity_difference");
 			}
 
-			var src_m_code = GetEtfUnderlyingCode(userId, item);
+			var underlyingCode = GetEtfUnderlyingCode(userId, item);
 
-			if (src_m_code == null)
+			if (underlyingCode == null)
 				return null;
 
-			if (CoreResult.IsNic(src_m_code))
-				return src_m_code;
+			if (CoreResult.IsNic(underlyingCode))
+				return underlyingCode;
 
-			if (CoreResult.IsCoreError(src_m_code))
+			if (CoreResult.IsCoreError(underlyingCode))
 				return null;
 
-			var src_m_code_str = src_m_code as string;
-			if (src_m_code_str == null)
+			var underlyingSymbol = underlyingCode as string;
+			if (underlyingSymbol == null)
 				return null;
 
-			var bruto = GetDoubleValue(userId, src_m_code_str, "duration_bruto");
+			var bruto = GetDoubleValue(userId, underlyingSymbol, "duration_bruto");
 
 			if (Double.IsNaN(bruto))
 				return null;
