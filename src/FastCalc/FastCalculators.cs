@@ -815,7 +815,7 @@ private object f_BID5_PCG(string userId, Item item)
 				case 41:
 					return "opt ct";
 				case 46:
-					var exercisePriceParity = GetDoubleValue(userId, item.Symbol, "exercise_price_nominal");
+					var exercisePriceNominal = GetDoubleValue(userId, item.Symbol, "exercise_price_nominal");
 					// A call is recognised from the item name first. Only non-calls with an
 					// exercise price of exactly 0 are reported as a forward.
 					var isCall = IsCall(userId, item);
@@ -823,7 +823,7 @@ private object f_BID5_PCG(string userId, Item item)
 						return "opt call";
 					// A missing exercise price is NaN, which is not 0, so the label falls through
 					// to "opt put".
-					if (exercisePriceParity == 0)
+					if (exercisePriceNominal == 0)
 						return "forward";// חוזה עתידי 
 					return "opt put";// אופציה מעו"ף
 				case 44:
