@@ -11,7 +11,7 @@ namespace Lanralin.Core.FastCalc
 {
 	public class FastCalculators : Dictionary<string, FieldValueCalculator>
 	{
-		private List<FieldInfo> weightFieldlist;
+		private List<FieldInfo> weightFieldList;
 
 		const double zero = 0.000001;
 
@@ -1063,16 +1063,16 @@ private object f_BID5_PCG(string userId, Item item)
 		}
 
 		/// <summary>
-		/// InitweightField
+		/// InitWeightFields
 		/// </summary>
-		private void InitweightField()
+		private void InitWeightFields()
 		{
 			// Builds the field list once under a lock on this instance. Later calls return at the
 			// null check. Fields whose source matches the "m2kweigh.csv" prefix case-insensitively
 			// are kept, deduplicated by FullSymbol.
 			lock (this)
 			{
-				if (weightFieldlist != null)
+				if (weightFieldList != null)
 				{
 					return;
 				}
@@ -1102,18 +1102,18 @@ private object f_BID5_PCG(string userId, Item item)
 					}
 				}
 
-				weightFieldlist = new List<FieldInfo>(usefulFields);
+				weightFieldList = new List<FieldInfo>(usefulFields);
 			}
 		}
 
 		[ServerCalculator("index_ref")]
 		private object f_INDEX_REF(string userId, Item item)
 		{
-			InitweightField();
+			InitWeightFields();
 			string ret = null;
 			// Joins the names of every weight field with a positive weight, separated by ", ",
 			// after removing the Hebrew weight prefix. It returns null when no weight is positive.
-			foreach (FieldInfo f in weightFieldlist)
+			foreach (FieldInfo f in weightFieldList)
 			{
 				var weight = GetDoubleValue(userId, item.Symbol, f.Symbol) ;
 				if (weight > 0)
@@ -1717,21 +1717,21 @@ private object f_BID5_PCG(string userId, Item item)
 
 
 		[ServerCalculator("sharp_6m")]
-		private object f_SHARP_6m(string userId, Item item)
+		private object f_SHARP_6M(string userId, Item item)
 		{
 			return GetSharpIndex(userId, item, "nav_rate_6m", "fund_nav_rate", "std_6m", "rate_6m", "last_known");
 		}
 
 
 		[ServerCalculator("sharp_9m")]
-		private object f_SHARP_9m(string userId, Item item)
+		private object f_SHARP_9M(string userId, Item item)
 		{
 			return GetSharpIndex(userId, item, "nav_rate_9m", "fund_nav_rate", "std_9m", "rate_9m", "last_known");
 		}
 
 
 		[ServerCalculator("sharp_18m")]
-		private object f_SHARP_18m(string userId, Item item)
+		private object f_SHARP_18M(string userId, Item item)
 		{
 			return GetSharpIndex(userId, item, "nav_rate_18m", "fund_nav_rate", "std_18m", "rate_18m", "last_known");
 		}
